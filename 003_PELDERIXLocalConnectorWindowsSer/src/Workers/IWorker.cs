@@ -1,0 +1,8 @@
+namespace PELDERIX.LocalConnector.WindowsService.Workers
+{
+    interface IWorker
+    {
+        void Start();
+        void Stop();
+    }
+}
