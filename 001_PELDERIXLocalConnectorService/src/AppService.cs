@@ -52,6 +52,7 @@ namespace PELDERIX.LocalConnector.Service
                         Service.AppState.Config.SiteName = authresponse.SiteName;
                         Service.AppState.Config.UniqueCode = authresponse.UniqueCode;
                         Service.AppState.ConfigSave();
+                        client.DefaultRequestHeaders.Remove("cntr-id");
                         client.DefaultRequestHeaders.Add("cntr-id", Service.AppState.Config.UniqueCode);
                         return authresponse;
                     }
@@ -351,7 +352,7 @@ namespace PELDERIX.LocalConnector.Service
             client = new HttpClient(httpClientHandler);
             client.BaseAddress = new Uri(ConfigurationManager.AppSettings["Basepath"] + "/api/localconnector/");
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            client.DefaultRequestHeaders.Add("version", Assembly.GetEntryAssembly().GetName().Version.ToString());
+            client.DefaultRequestHeaders.Add("version", Version);
 
             if (!String.IsNullOrEmpty(AppState.Config.UniqueCode))
             {

@@ -104,8 +104,8 @@ namespace PELDERIX.LocalConnector.WindowsService
                             IWorker wk = null;
                             switch (link.Source)
                             {
-                                case IntegrationLink.SourceEnum.File:
-                                case IntegrationLink.SourceEnum.Box:
+                                case IntegrationLink.SourceEnum.LocalConnector_FileMonitor:
+                                case IntegrationLink.SourceEnum.LocalConnector_Infusion:
                                     wk = new FileMonitorWorker(link);
                                     break;
                             }

@@ -12,6 +12,8 @@ namespace PELDERIX.LocalConnector.WindowsService
 
         static void Main(string[] args)
         {
+            log4net.Config.XmlConfigurator.Configure();
+
             if (args.Length > 0 && args[0] == "/console")
             {
                 new AppService().TestConnection();

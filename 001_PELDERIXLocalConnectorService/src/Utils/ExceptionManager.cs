@@ -46,6 +46,7 @@ namespace PELDERIX.LocalConnector.Service.Utils
 
         public static void Flush()
         {
+            LogManager.Flush(5000);
         }
     }
 }
