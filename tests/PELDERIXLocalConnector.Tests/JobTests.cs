@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using PELDERIX.LocalConnector.Models;
 using PELDERIX.LocalConnector.Service;
 using PELDERIX.LocalConnector.Service.Utils;
@@ -56,15 +57,15 @@ namespace PELDERIX.LocalConnector.Tests
         }
 
         [Fact]
-        public void Authenticate_links_the_connector_and_a_wrong_password_is_refused()
+        public async Task Authenticate_links_the_connector_and_a_wrong_password_is_refused()
         {
             api.Shutdown();
-            var refused = api.Authenticate(Username, "wrong").Result;
+            var refused = await api.Authenticate(Username, "wrong");
             Assert.False(refused.Valid);
             Assert.Equal("Invalid username or password", refused.Message);
             Assert.False(api.IsLinked());
 
-            var linked = api.Authenticate(Username, Password).Result;
+            var linked = await api.Authenticate(Username, Password);
             Assert.True(linked.Valid);
             Assert.True(api.IsLinked());
             Assert.Equal("USER-KEY", api.Config().ApiKey);
@@ -75,10 +76,10 @@ namespace PELDERIX.LocalConnector.Tests
         }
 
         [Fact]
-        public void Sites_lists_the_sites_of_the_linked_connector()
+        public async Task Sites_lists_the_sites_of_the_linked_connector()
         {
             fixture.Link();
-            var sites = api.Sites().Result;
+            var sites = await api.Sites();
             Assert.Equal("Test Site", Assert.Single(sites).Name);
         }
 
@@ -112,10 +113,10 @@ namespace PELDERIX.LocalConnector.Tests
         }
 
         [Fact]
-        public void Proxy_settings_are_tested_saved_with_the_password_encrypted_and_used()
+        public async Task Proxy_settings_are_tested_saved_with_the_password_encrypted_and_used()
         {
             fixture.Link();
-            Assert.Equal("Connection successful", api.TestConnection(true, false, false, null, null, null, null, null).Result);
+            Assert.Equal("Connection successful", await api.TestConnection(true, false, false, null, null, null, null, null));
             var client = typeof(AppService).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance);
             var before = client.GetValue(AppState.WebAppService);
             try
@@ -191,10 +192,10 @@ namespace PELDERIX.LocalConnector.Tests
         }
 
         [Fact]
-        public void An_unknown_access_key_gets_no_links_and_uploads_nothing()
+        public async Task An_unknown_access_key_gets_no_links_and_uploads_nothing()
         {
             int mark = EventMark();
-            Assert.Empty(AppState.WebAppService.GetLinks("NO-SUCH-KEY").Result);
+            Assert.Empty(await AppState.WebAppService.GetLinks("NO-SUCH-KEY"));
             Assert.False(AppState.WebAppService.SendData(1, new[] { "stolen" }.ToList(), "NO-SUCH-KEY"));
             Assert.DoesNotContain("stolen", fixture.Received("link-1.txt"));
             var events = EventsSince(mark);
