@@ -40,7 +40,7 @@ namespace PELDERIX.LocalConnector.Service
             try
             {
                 string token = String.Format("{0}:{1}", username, password);
-                token = Convert.ToBase64String(ASCIIEncoding.ASCII.GetBytes(token));
+                token = Convert.ToBase64String(Encoding.UTF8.GetBytes(token));
                 var response = await client.PostAsync("authenticate?token=" + token, null);
 
                 if (response.IsSuccessStatusCode)

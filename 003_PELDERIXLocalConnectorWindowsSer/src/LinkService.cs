@@ -16,6 +16,7 @@ namespace PELDERIX.LocalConnector.WindowsService
     {
         public ServiceHost serviceHost;
         PELDERIXApiService wcfService;
+        FileSystemWatcher _watcher;
 
         private List<IWorker> _workers = new List<IWorker>();
 
@@ -46,7 +47,7 @@ namespace PELDERIX.LocalConnector.WindowsService
 
         private void StartRestartMonitorsMonitor()
         {
-            FileSystemWatcher _watcher = new FileSystemWatcher(FileHelper.DataFolder, FileHelper.RestartMonitorsFilename);
+            _watcher = new FileSystemWatcher(FileHelper.DataFolder, FileHelper.RestartMonitorsFilename);
             _watcher.Created += Restart_Created;
             _watcher.IncludeSubdirectories = false;
             _watcher.EnableRaisingEvents = true;
@@ -149,6 +150,10 @@ namespace PELDERIX.LocalConnector.WindowsService
         public bool Stop()
         {
             StopAllMonitors();
+            if (_watcher != null)
+            {
+                _watcher.Dispose();
+            }
             if (serviceHost != null)
             {
                 serviceHost.Close();

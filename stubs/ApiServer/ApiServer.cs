@@ -138,7 +138,7 @@ namespace ApiServer
 
         AuthResponse Authenticate(string token)
         {
-            string[] credentials = Encoding.ASCII.GetString(Convert.FromBase64String(token ?? "")).Split(new[] { ':' }, 2);
+            string[] credentials = Encoding.UTF8.GetString(Convert.FromBase64String(token ?? "")).Split(new[] { ':' }, 2);
             var user = data.Users.FirstOrDefault(u => credentials.Length == 2 && u.Username == credentials[0] && u.Password == credentials[1]);
             if (user == null)
                 return new AuthResponse { Valid = false, Message = "Invalid username or password" };

@@ -20,14 +20,14 @@ namespace PELDERIX.LocalConnector.Tests
     public class ConnectorFixture : IDisposable
     {
         public const string Username = "tester", Password = "secret";
-        public readonly string Output, Inbox38, Inbox45;
+        public readonly string Root, Output, Inbox38, Inbox45;
         public readonly LinkService Service = new LinkService();
         public readonly bool Started;
         readonly ApiServer.Server server;
 
         public ConnectorFixture()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "localconnector-tests-" + Guid.NewGuid().ToString("N"));
+            string folder = Root = Path.Combine(Path.GetTempPath(), "localconnector-tests-" + Guid.NewGuid().ToString("N"));
             Output = Path.Combine(folder, "output");
             Inbox38 = Directory.CreateDirectory(Path.Combine(folder, "inbox38")).FullName;
             Inbox45 = Directory.CreateDirectory(Path.Combine(folder, "inbox45")).FullName;
@@ -39,6 +39,7 @@ namespace PELDERIX.LocalConnector.Tests
                 {
                     new IntegrationLink { Id = 1, SourceId = 38, SiteId = 1, ApiPath = Inbox38, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-1" },
                     new IntegrationLink { Id = 2, SourceId = 45, SiteId = 1, ApiPath = Inbox45, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-2" },
+                    new IntegrationLink { Id = 3, SourceId = 38, SiteId = 2, ApiKey = "LINK-KEY-3" },
                 }
             };
             string dataFile = Path.Combine(folder, "data.json");

@@ -180,7 +180,7 @@ namespace PELDERIX.LocalConnector.Tests
         }
     }
 
-    /// <summary>The rules the jobs rest on: refused keys and unusable links.</summary>
+    /// <summary>The rules the jobs rest on: refused keys, files that can't be archived and unusable links.</summary>
     [Collection("connector")]
     public class RuleTests
     {
@@ -197,10 +197,29 @@ namespace PELDERIX.LocalConnector.Tests
             int mark = EventMark();
             Assert.Empty(await AppState.WebAppService.GetLinks("NO-SUCH-KEY"));
             Assert.False(AppState.WebAppService.SendData(1, new[] { "stolen" }.ToList(), "NO-SUCH-KEY"));
+            string refused = Directory.CreateDirectory(Path.Combine(fixture.Root, "refused")).FullName;
+            File.WriteAllLines(Path.Combine(refused, "kept.csv"), new[] { "stolen" });
+            var worker = new FileMonitorWorker(new IntegrationLink { Id = 1, SiteId = 1, ApiPath = refused, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "NO-SUCH-KEY" });
+            worker.Start();
+            worker.Stop();
+            Assert.True(File.Exists(Path.Combine(refused, "kept.csv")));
             Assert.DoesNotContain("stolen", fixture.Received("link-1.txt"));
             var events = EventsSince(mark);
             Assert.Contains(events, e => e.StartsWith("GetLinks: ") && e.Contains("Unknown access key"));
             Assert.Contains(events, e => e.StartsWith("SendData: ") && e.Contains("Unknown link or access key"));
+        }
+
+        [Fact]
+        public void A_file_that_cannot_be_moved_to_Processed_is_uploaded_once()
+        {
+            string blocked = Directory.CreateDirectory(Path.Combine(fixture.Root, "blocked")).FullName;
+            File.WriteAllText(Path.Combine(blocked, "Processed"), "a file where the Processed folder goes");
+            File.WriteAllLines(Path.Combine(blocked, "once.csv"), new[] { "id,value", "3,once" });
+            var worker = new FileMonitorWorker(new IntegrationLink { Id = 3, SiteId = 2, ApiPath = blocked, Attr2 = "*.csv", Attr4 = "1", ApiKey = "LINK-KEY-3" });
+            worker.Start();
+            System.Threading.Thread.Sleep(2500);
+            worker.Stop();
+            Assert.Equal(new[] { "id,value", "3,once" }, fixture.Received("link-3.txt"));
         }
 
         [Fact]

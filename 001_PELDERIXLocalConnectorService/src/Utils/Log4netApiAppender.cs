@@ -95,12 +95,14 @@ namespace PELDERIX.LocalConnector.Service.Utils
                         logevents.Add(m);
                 }
 
-                HttpClient client2 = new HttpClient
+                using (HttpClient client2 = new HttpClient
                 {
                     BaseAddress = new Uri(ConfigurationManager.AppSettings["Basepath"] + "/api/localconnector/"),
                     DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } }
-                };
-                var response2 = client2.PostAsJsonAsync("logerrors", logevents).Result;
+                })
+                {
+                    var response2 = client2.PostAsJsonAsync("logerrors", logevents).Result;
+                }
             }
             catch (Exception e)
             {

@@ -119,16 +119,20 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
             AppState.WriteEvent("Sweep ended..'" + folder + "' (" + filter + ")", _link.SiteId);
         }
 
-        bool thisLock = false;
+        readonly object thisLock = new object();
+        HashSet<string> _uploadedNotArchived = new HashSet<string>();
         private void ProcessFile(string path, string directory, string filter)
         {
-            if (thisLock) return;
+            if (!Monitor.TryEnter(thisLock)) return;
 
             try
             {
-                thisLock = true;
-
                 AppState.WriteEvent("Processing file : " + path, _link.SiteId);
+                if (_uploadedNotArchived.Remove(path))
+                {
+                    ArchiveFile(path);
+                    return;
+                }
 
                 List<string> rows = new List<string>();
                 StreamReader sr = null;
@@ -139,6 +143,7 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                     try
                     {
                         // read file
+                        rows.Clear();
                         sr = new StreamReader(path);
                         while (!sr.EndOfStream)
                         {
@@ -147,7 +152,8 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                         sr.Close();
 
 
-                        AppState.WebAppService.SendData(_link.Id, rows, _link.ApiKey);
+                        if (!AppState.WebAppService.SendData(_link.Id, rows, _link.ApiKey))
+                            break;
                         AppState.WriteEvent($"Uploaded file : {path} ({rows.Count} lines) {_link.ApiPath}", _link.SiteId);
 
                         ArchiveFile(path);
@@ -160,7 +166,6 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                         {
                             AppState.WriteEvent("File has been processed. - " + PELDERIX.LocalConnector.Models.Utils.Common.GetInnerMostException(ex), _link.SiteId);
 
-                            thisLock = false;
                             return;
                         }
 
@@ -169,8 +174,6 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                         {
                             try
                             {
-                                sr = null;
-
                                 AppState.WriteEvent("File not ready. " + path + ". Waiting for retry " + retry.ToString(), _link.SiteId);
                             }
                             catch { }
@@ -180,7 +183,6 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                         {
                             if (retry <= 10)
                             {
-                                sr = null;
                                 AppState.WriteEvent("Waiting for retry " + retry.ToString() + " - " + PELDERIX.LocalConnector.Models.Utils.Common.GetInnerMostException(ex), _link.SiteId);
 
                                 Thread.Sleep(2000);
@@ -198,7 +200,6 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
                         {
                             sr.Close();
                         }
-                        thisLock = false;
                     }
                 }
             }
@@ -209,7 +210,7 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
             }
             finally
             {
-                thisLock = false;
+                Monitor.Exit(thisLock);
             }
         }
 
@@ -232,6 +233,7 @@ namespace PELDERIX.LocalConnector.WindowsService.Workers
             }
             catch (Exception ex)
             {
+                _uploadedNotArchived.Add(path);
                 AppState.WriteEvent("Failed to archive file - " + PELDERIX.LocalConnector.Models.Utils.Common.GetInnerMostException(ex), _link.SiteId);
             }
         }
