@@ -47,7 +47,7 @@ namespace PELDERIX.LocalConnector.Tests
             server = new ApiServer.Server("http://localhost:5081/", dataFile, Output);
             server.Start();
 
-            XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELDERIXLocalConnectorWindowsSer.exe.config")));
+            XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELDERIX.LocalConnector.WindowsService.exe.config")));
             AppState.ResetProfile();
             AppState.ClearFileToRestartMonitors();
             Link();
