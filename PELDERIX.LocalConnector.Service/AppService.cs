@@ -257,8 +257,6 @@ namespace PELDERIX.LocalConnector.Service
             {
                 HttpClient client = new HttpClient();
 
-                client = new HttpClient();
-
                 client.BaseAddress = new Uri(ConfigurationManager.AppSettings["Basepath"] + "/api/localconnector/");
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 

@@ -104,8 +104,8 @@ namespace PELDERIX.LocalConnector.Service
 
             if (siteId != null)
             {
-                var z = IntegrationLinks?.FirstOrDefault(a => a.SiteId == siteId);
-                WebAppService.SendEventLog(message, z?.ApiKey);
+                var link = IntegrationLinks?.FirstOrDefault(a => a.SiteId == siteId);
+                WebAppService.SendEventLog(message, link?.ApiKey);
             }
             else if (IntegrationLinks != null && IntegrationLinks.Any()) //send evt log for all sites
             {

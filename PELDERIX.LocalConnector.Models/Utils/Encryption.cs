@@ -18,7 +18,7 @@ namespace PELDERIX.LocalConnector.Models.Utils
             return Encrypt(toEncrypt, true, Encryption.securityKeyPrefix + keyappend);
         }
 
-        public static string Encrypt(string toEncrypt, bool useHashing, string securityKey = "CBAABCDEFGFED")
+        public static string Encrypt(string toEncrypt, bool useHashing, string securityKey = securityKeyPrefix)
         {
             byte[] toEncryptArray = Encoding.UTF8.GetBytes(toEncrypt);
             byte[] key;
@@ -50,7 +50,7 @@ namespace PELDERIX.LocalConnector.Models.Utils
             return Decrypt(cipherString, true, Encryption.securityKeyPrefix + keyappend);
         }
 
-        public static string Decrypt(string cipherString, bool useHashing, string securityKey = "CBAABCDEFGFED")
+        public static string Decrypt(string cipherString, bool useHashing, string securityKey = securityKeyPrefix)
         {
             byte[] array = Convert.FromBase64String(cipherString);
             byte[] key;

@@ -95,13 +95,13 @@ namespace PELDERIX.LocalConnector.Service.Utils
                         logevents.Add(m);
                 }
 
-                using (HttpClient client2 = new HttpClient
+                using (HttpClient client = new HttpClient
                 {
                     BaseAddress = new Uri(ConfigurationManager.AppSettings["Basepath"] + "/api/localconnector/"),
                     DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } }
                 })
                 {
-                    var response2 = client2.PostAsJsonAsync("logerrors", logevents).Result;
+                    client.PostAsJsonAsync("logerrors", logevents).Wait();
                 }
             }
             catch (Exception e)
