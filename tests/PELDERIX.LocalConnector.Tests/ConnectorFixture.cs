@@ -37,9 +37,9 @@ namespace PELDERIX.LocalConnector.Tests
                 Sites = { new UserSite { Id = 1, Name = "Test Site" } },
                 Links =
                 {
-                    new IntegrationLink { Id = 1, SourceId = 38, SiteId = 1, ApiPath = Inbox38, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-1" },
-                    new IntegrationLink { Id = 2, SourceId = 45, SiteId = 1, ApiPath = Inbox45, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-2" },
-                    new IntegrationLink { Id = 3, SourceId = 38, SiteId = 2, ApiKey = "LINK-KEY-3" },
+                    new IntegrationLink { Id = 1, Source = IntegrationLink.SourceEnum.LocalConnector_FileMonitor, SiteId = 1, ApiPath = Inbox38, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-1" },
+                    new IntegrationLink { Id = 2, Source = IntegrationLink.SourceEnum.LocalConnector_Infusion, SiteId = 1, ApiPath = Inbox45, Attr2 = "*.csv", Attr4 = "3600", ApiKey = "LINK-KEY-2" },
+                    new IntegrationLink { Id = 3, Source = IntegrationLink.SourceEnum.LocalConnector_FileMonitor, SiteId = 2, ApiKey = "LINK-KEY-3" },
                 }
             };
             string dataFile = Path.Combine(folder, "data.json");
