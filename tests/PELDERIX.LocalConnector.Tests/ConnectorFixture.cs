@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using log4net.Config;
@@ -89,6 +90,13 @@ namespace PELDERIX.LocalConnector.Tests
         public void Dispose()
         {
             Service.Stop();
+            // Mono's net.pipe listener keeps a thread pool thread waiting for a connection after the
+            // host has closed, and unloading the tests' AppDomain while it waits can crash mono.
+            // One connection ends that wait.
+            using (var pipe = new NamedPipeClientStream(".", "PipePELDERIXApiService"))
+            {
+                try { pipe.Connect(1000); } catch (TimeoutException) { }
+            }
             server.Stop();
         }
     }
